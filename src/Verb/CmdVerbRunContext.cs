@@ -1,0 +1,5 @@
+namespace IntelliTools.Contracts.Verb;
+
+public class CmdVerbRunContext
+{
+}
