@@ -11,9 +11,8 @@ namespace IntelliTools.Contracts.Rpc;
 public static class PipeRpcBindings
 {
     /// <summary>
-    /// Wire method names shared by both ends of the pipe. The clients send these constants, but the
-    /// Register methods repeat the same strings as literals, so renaming one here without the
-    /// matching literal leaves the client calling a method no handler is registered under.
+    /// Wire method names shared by both ends of the pipe: the clients send them and the Register
+    /// methods register handlers under them.
     /// </summary>
     private static class PipeRpcMethods
     {
@@ -55,26 +54,24 @@ public static class PipeRpcBindings
     }
 
     /// <summary>
-    /// Exposes a local ClipHost.IClipHostVerbRpc implementation over the connection. Each
-    /// registered name must match the constant the client sends, or calls from the other side will
-    /// find no handler.
+    /// Exposes a local ClipHost.IClipHostVerbRpc implementation over the connection.
     /// </summary>
     public static void RegisterClipHostVerbService(PipeRpcConnection connection, ClipHost.IClipHostVerbRpc service)
     {
         connection.RegisterHandler(
-            "cliphost.getIsDebugConfiguration",
+            PipeRpcMethods.ClipHostGetIsDebugConfiguration,
             service.GetIsDebugConfigurationAsync);
         connection.RegisterHandler(
-            "cliphost.getFileVersion",
+            PipeRpcMethods.ClipHostGetFileVersion,
             service.GetFileVersionAsync);
         connection.RegisterHandler(
-            "cliphost.requestGracefulShutdown",
+            PipeRpcMethods.ClipHostRequestGracefulShutdown,
             service.RequestGracefulShutdownAsync);
         // The wire carries one RunVerbParams object, so the lambda unpacks it into the separate
         // arguments RunVerbAsync takes. A missing Line arrives as the empty string from the
         // property default, not null.
         connection.RegisterHandler(
-            "cliphost.runVerb",
+            PipeRpcMethods.ClipHostRunVerb,
             (RunVerbParams parameters, CancellationToken cancellationToken) =>
                 service.RunVerbAsync(parameters.Line, parameters.RunContext, cancellationToken));
     }
@@ -95,65 +92,65 @@ public static class PipeRpcBindings
         QuickerRpc.IQuickerVoteSubmit? voteSubmit = null)
     {
         // Parameterless methods bind the service method group directly, with no params object.
-        connection.RegisterHandler("quicker.ping", service.PingAsync);
-        connection.RegisterHandler("quicker.getProtocolVersion", service.GetProtocolVersionAsync);
-        connection.RegisterHandler("quicker.getVersion", service.GetQuickerVersionAsync);
-        connection.RegisterHandler("quicker.getPluginVersion", service.GetPluginVersionAsync);
+        connection.RegisterHandler(PipeRpcMethods.QuickerPing, service.PingAsync);
+        connection.RegisterHandler(PipeRpcMethods.QuickerGetProtocolVersion, service.GetProtocolVersionAsync);
+        connection.RegisterHandler(PipeRpcMethods.QuickerGetVersion, service.GetQuickerVersionAsync);
+        connection.RegisterHandler(PipeRpcMethods.QuickerGetPluginVersion, service.GetPluginVersionAsync);
         // "quicker.vote" and "quicker.submitVote" take the same ActionIdParams but go to different
         // targets: vote goes to the service, submitVote goes to the separate voteSubmit object.
         connection.RegisterHandler(
-            "quicker.vote",
+            PipeRpcMethods.QuickerVote,
             (ActionIdParams parameters, CancellationToken cancellationToken) =>
                 service.VoteAsync(parameters.ActionId, cancellationToken));
         connection.RegisterHandler(
-            "quicker.invokeAction",
+            PipeRpcMethods.QuickerInvokeAction,
             (InvokeActionParams parameters, CancellationToken cancellationToken) =>
                 service.InvokeActionAsync(parameters.ActionId, parameters.QuickerInParams, cancellationToken));
         connection.RegisterHandler(
-            "quicker.getActionContextMenuData",
+            PipeRpcMethods.QuickerGetActionContextMenuData,
             (ActionIdParams parameters, CancellationToken cancellationToken) =>
                 service.GetActionContextMenuDataAsync(parameters.ActionId, cancellationToken));
         connection.RegisterHandler(
-            "quicker.getActionTemplateId",
+            PipeRpcMethods.QuickerGetActionTemplateId,
             (ActionIdParams parameters, CancellationToken cancellationToken) =>
                 service.GetActionTemplateIdAsync(parameters.ActionId, cancellationToken));
-        connection.RegisterHandler("quicker.getCurrentBrowserTab", service.GetCurrentBrowserTabAsync);
-        connection.RegisterHandler("quicker.getAllBrowserTabs", service.GetAllBrowserTabsAsync);
-        connection.RegisterHandler("quicker.getBrowserBookmarksTree", service.GetBrowserBookmarksTreeAsync);
+        connection.RegisterHandler(PipeRpcMethods.QuickerGetCurrentBrowserTab, service.GetCurrentBrowserTabAsync);
+        connection.RegisterHandler(PipeRpcMethods.QuickerGetAllBrowserTabs, service.GetAllBrowserTabsAsync);
+        connection.RegisterHandler(PipeRpcMethods.QuickerGetBrowserBookmarksTree, service.GetBrowserBookmarksTreeAsync);
         connection.RegisterHandler(
-            "quicker.evaluateExpression",
+            PipeRpcMethods.QuickerEvaluateExpression,
             (EvaluateExpressionParams parameters, CancellationToken cancellationToken) =>
                 service.EvaluateExpressionAsync(parameters.Expression, parameters.ParametersJson, cancellationToken));
         connection.RegisterHandler(
-            "quicker.readCloudState",
+            PipeRpcMethods.QuickerReadCloudState,
             (CloudKeyParams parameters, CancellationToken cancellationToken) =>
                 service.ReadQuickerCloudStateAsync(parameters.CloudKey, cancellationToken));
         connection.RegisterHandler(
-            "quicker.saveCloudState",
+            PipeRpcMethods.QuickerSaveCloudState,
             (SaveCloudStateParams parameters, CancellationToken cancellationToken) =>
                 service.SaveQuickerCloudStateAsync(parameters.CloudKey, parameters.Value, cancellationToken));
         // The same StringArrayParams shape carries action ids here and step-data strings for
         // "quicker.getActionStepsSummariesBatch".
         connection.RegisterHandler(
-            "quicker.getActionMetadataBatch",
+            PipeRpcMethods.QuickerGetActionMetadataBatch,
             (StringArrayParams parameters, CancellationToken cancellationToken) =>
                 service.GetQuickerActionMetadataBatchAsync(parameters.Items, cancellationToken));
         // Skip and Take pass straight through with no range check. When the sender leaves them
         // out, they default to 0 and 100 from SearchActionsParams.
         connection.RegisterHandler(
-            "quicker.searchActions",
+            PipeRpcMethods.QuickerSearchActions,
             (SearchActionsParams parameters, CancellationToken cancellationToken) =>
                 service.SearchQuickerActionsAsync(parameters.Query, parameters.Skip, parameters.Take, cancellationToken));
         connection.RegisterHandler(
-            "quicker.getActionStepsSummary",
+            PipeRpcMethods.QuickerGetActionStepsSummary,
             (StringValueParams parameters, CancellationToken cancellationToken) =>
                 service.GetActionStepsSummaryAsync(parameters.Value, cancellationToken));
         connection.RegisterHandler(
-            "quicker.getActionStepsPresentation",
+            PipeRpcMethods.QuickerGetActionStepsPresentation,
             (StringValueParams parameters, CancellationToken cancellationToken) =>
                 service.GetActionStepsPresentationAsync(parameters.Value, cancellationToken));
         connection.RegisterHandler(
-            "quicker.getActionStepsSummariesBatch",
+            PipeRpcMethods.QuickerGetActionStepsSummariesBatch,
             (StringArrayParams parameters, CancellationToken cancellationToken) =>
                 service.GetActionStepsSummariesBatchAsync(parameters.Items, cancellationToken));
 
@@ -161,7 +158,7 @@ public static class PipeRpcBindings
         if (voteSubmit is not null)
         {
             connection.RegisterHandler(
-                "quicker.submitVote",
+                PipeRpcMethods.QuickerSubmitVote,
                 (ActionIdParams parameters, CancellationToken cancellationToken) =>
                     voteSubmit.SubmitVoteAsync(parameters.ActionId, cancellationToken));
         }
