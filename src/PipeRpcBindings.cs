@@ -438,24 +438,24 @@ public static class PipeRpcBindings
             string stepData,
             CancellationToken cancellationToken = default)
         {
-            var result = await _connection.CallAsync<QuickerRpc.QuickerActionStepsSummaryDto>(
+            return await _connection.CallAsync<QuickerRpc.QuickerActionStepsSummaryDto>(
                     PipeRpcMethods.QuickerGetActionStepsSummary,
                     new StringValueParams { Value = stepData },
                     cancellationToken)
-                .ConfigureAwait(false);
-            return result ?? new QuickerRpc.QuickerActionStepsSummaryDto();
+                .ConfigureAwait(false)
+                ?? new QuickerRpc.QuickerActionStepsSummaryDto();
         }
 
         public async Task<QuickerRpc.QuickerActionStepsPresentationDto> GetActionStepsPresentationAsync(
             string stepData,
             CancellationToken cancellationToken = default)
         {
-            var result = await _connection.CallAsync<QuickerRpc.QuickerActionStepsPresentationDto>(
+            return await _connection.CallAsync<QuickerRpc.QuickerActionStepsPresentationDto>(
                     PipeRpcMethods.QuickerGetActionStepsPresentation,
                     new StringValueParams { Value = stepData },
                     cancellationToken)
-                .ConfigureAwait(false);
-            return result ?? new QuickerRpc.QuickerActionStepsPresentationDto();
+                .ConfigureAwait(false)
+                ?? new QuickerRpc.QuickerActionStepsPresentationDto();
         }
 
         /// <summary>
